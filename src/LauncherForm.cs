@@ -45,7 +45,6 @@ namespace Comet.Patcher
             MaximizeBox = false;
             StartPosition = FormStartPosition.CenterScreen;
             ClientSize = new Size(440, 230);
-            try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch (Exception) { }
 
             message.Bounds = new Rectangle(20, 16, 400, 48);
             message.Text = error ?? "The game is up to date and ready to play.";
