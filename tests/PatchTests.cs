@@ -163,9 +163,7 @@ namespace Comet.Patcher.Tests
 
         static byte[] Signature(byte[] text, string key)
         {
-            byte[] bytes = new byte[32];
-            for (int i = 0; i < 32; i++) bytes[i] = Convert.ToByte(key.Substring(i * 2, 2), 16);
-            using (HMACSHA256 mac = new HMACSHA256(bytes))
+            using (HMACSHA256 mac = new HMACSHA256(PatchManifest.Bytes(key)))
                 return Encoding.ASCII.GetBytes(PatchManifest.Hex(mac.ComputeHash(text)));
         }
 

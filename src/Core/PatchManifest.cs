@@ -82,7 +82,7 @@ namespace Comet.Patcher.Core
             return BitConverter.ToString(bytes).Replace("-", "").ToLowerInvariant();
         }
 
-        static byte[] Bytes(string hex)
+        internal static byte[] Bytes(string hex)
         {
             byte[] bytes = new byte[hex.Length / 2];
             for (int i = 0; i < bytes.Length; i++) bytes[i] = Convert.ToByte(hex.Substring(i * 2, 2), 16);
