@@ -82,10 +82,12 @@ namespace Comet.Patcher
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
                 if (response.StatusCode != HttpStatusCode.OK)
                 {
-                    // Released here because no ResponseStream will own it.
+                    // The code is read first: a closed response no longer gives it. Released here
+                    // because no ResponseStream will own it.
+                    int status = (int)response.StatusCode;
                     response.Close();
                     throw new PatchException("The download site answered "
-                        + ((int)response.StatusCode) + " for " + name + ".");
+                        + status + " for " + name + ".");
                 }
                 // From here the caller owns the response; disposing the stream closes it.
                 return new ResponseStream(response);
