@@ -69,8 +69,7 @@ namespace Comet.Patcher
             {
                 if (!File.Exists(path) || new FileInfo(path).Length > 4096) return null;
                 foreach (string line in File.ReadAllLines(path))
-                    if (line.StartsWith("Url=", StringComparison.OrdinalIgnoreCase)
-                        && line.Substring(4).Trim().Length > 0)
+                    if (line.StartsWith("Url=", StringComparison.OrdinalIgnoreCase) && line.TrimEnd().Length > 4)
                         return line.Substring(4).Trim();
             }
             catch (IOException) { }
