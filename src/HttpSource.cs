@@ -45,7 +45,7 @@ namespace Comet.Patcher
                 {
                     throw Failed(e);
                 }
-                catch (System.Net.WebException e)
+                catch (WebException e)
                 {
                     throw Failed(e);
                 }
@@ -92,7 +92,7 @@ namespace Comet.Patcher
                 // From here the caller owns the response; disposing the stream closes it.
                 return new ResponseStream(response);
             }
-            catch (System.Net.WebException e)
+            catch (WebException e)
             {
                 throw Failed(e);
             }
@@ -125,7 +125,7 @@ namespace Comet.Patcher
                 {
                     return inner.Read(buffer, offset, count);
                 }
-                catch (System.Net.WebException e)
+                catch (WebException e)
                 {
                     // Turns network errors into IOException, so readers of this stream need to
                     // handle only one exception type.

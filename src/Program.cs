@@ -87,7 +87,7 @@ namespace Comet.Patcher
             readonly string folder, url;
             readonly bool repair, check;
             readonly string[] args;
-            readonly Core.PatchLog log;
+            readonly PatchLog log;
 
             public Flow(string folder, string url, bool repair, bool check, string[] args)
             {

@@ -140,7 +140,7 @@ namespace Comet.Patcher
             memoryDc = Native.CreateCompatibleDC(screenDc);
             Native.BITMAPINFO info = new Native.BITMAPINFO
             {
-                biSize = System.Runtime.InteropServices.Marshal.SizeOf(typeof(Native.BITMAPINFO)),
+                biSize = Marshal.SizeOf(typeof(Native.BITMAPINFO)),
                 biWidth = width, biHeight = -height,
                 biPlanes = 1, biBitCount = 32
             };
