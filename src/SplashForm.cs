@@ -293,25 +293,24 @@ namespace Comet.Patcher
 
         void Draw(float now, float opacity, string text)
         {
-            Graphics canvasGraphics = graphics;
-            canvasGraphics.ResetTransform();
-            canvasGraphics.ResetClip();
-            canvasGraphics.Clear(Color.Transparent);
-            canvasGraphics.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceOver;
-            canvasGraphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.Bilinear;
-            canvasGraphics.DrawImage(shadow, logo.X, logo.Y + 4 * scale, logo.Width, logo.Height);
-            canvasGraphics.DrawImage(dim, logo);
+            graphics.ResetTransform();
+            graphics.ResetClip();
+            graphics.Clear(Color.Transparent);
+            graphics.CompositingMode = System.Drawing.Drawing2D.CompositingMode.SourceOver;
+            graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.Bilinear;
+            graphics.DrawImage(shadow, logo.X, logo.Y + 4 * scale, logo.Width, logo.Height);
+            graphics.DrawImage(dim, logo);
             float edge = logo.X + logo.Width * fill;
             if (fill > 0)
             {
-                canvasGraphics.SetClip(new RectangleF(logo.X, 0, edge - logo.X, height));
-                canvasGraphics.DrawImage(gold, logo);
-                canvasGraphics.ResetClip();
+                graphics.SetClip(new RectangleF(logo.X, 0, edge - logo.X, height));
+                graphics.DrawImage(gold, logo);
+                graphics.ResetClip();
             }
 
             // The highlights are read back from the gold band that was just composited, and
             // GDI+ may still have it in its own buffer: flush before looking at our pixels.
-            canvasGraphics.Flush(System.Drawing.Drawing2D.FlushIntention.Sync);
+            graphics.Flush(System.Drawing.Drawing2D.FlushIntention.Sync);
             if (fill > .002f && fill < .999f)
             {
                 float gleam = 56 * scale;
@@ -337,8 +336,8 @@ namespace Comet.Patcher
                     return offset < 1 ? .8f * (1 - offset) * (1 - offset) : 0;
                 });
             }
-            canvasGraphics.ScaleTransform(scale, scale);
-            embers.Draw(canvasGraphics, 1);
+            graphics.ScaleTransform(scale, scale);
+            embers.Draw(graphics, 1);
             if (!string.IsNullOrEmpty(text))
             {
                 using (StringFormat format = new StringFormat { Alignment = StringAlignment.Center })
@@ -347,16 +346,16 @@ namespace Comet.Patcher
                 {
                     // The text is drawn in device pixels, so the rectangle uses scaled values. The
                     // dark copy sits 1.5 px down and right as a shadow.
-                    canvasGraphics.ResetTransform();
+                    graphics.ResetTransform();
                     RectangleF rect = new RectangleF(0, logo.Bottom + 18 * scale, width, 30 * scale);
                     rect.Offset(1.5f * scale, 1.5f * scale);
-                    canvasGraphics.DrawString(text, font, dark, rect, format);
+                    graphics.DrawString(text, font, dark, rect, format);
                     rect.Offset(-1.5f * scale, -1.5f * scale);
-                    canvasGraphics.DrawString(text, font, gold2, rect, format);
+                    graphics.DrawString(text, font, gold2, rect, format);
                 }
             }
             // The DIB has to hold the finished frame before UpdateLayeredWindow reads it.
-            canvasGraphics.Flush(System.Drawing.Drawing2D.FlushIntention.Sync);
+            graphics.Flush(System.Drawing.Drawing2D.FlushIntention.Sync);
         }
 
         // Brightens the logo's pixels between the given columns by amount(x, y), weighted
