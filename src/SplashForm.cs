@@ -342,7 +342,7 @@ namespace Comet.Patcher
             {
                 using (StringFormat format = new StringFormat { Alignment = StringAlignment.Center })
                 using (SolidBrush dark = new SolidBrush(Color.FromArgb(170, 0, 0, 0)))
-                using (SolidBrush gold2 = new SolidBrush(Color.FromArgb(235, 232, 210, 160)))
+                using (SolidBrush goldText = new SolidBrush(Color.FromArgb(235, 232, 210, 160)))
                 {
                     // The text is drawn in device pixels, so the rectangle uses scaled values. The
                     // dark copy sits 1.5 px down and right as a shadow.
@@ -351,7 +351,7 @@ namespace Comet.Patcher
                     rect.Offset(1.5f * scale, 1.5f * scale);
                     graphics.DrawString(text, font, dark, rect, format);
                     rect.Offset(-1.5f * scale, -1.5f * scale);
-                    graphics.DrawString(text, font, gold2, rect, format);
+                    graphics.DrawString(text, font, goldText, rect, format);
                 }
             }
             // The DIB has to hold the finished frame before UpdateLayeredWindow reads it.
