@@ -177,7 +177,7 @@ namespace Comet.Patcher.Core
     public sealed class IniFile
     {
         // The client's ini files are single-byte, and decoding them that way round-trips every byte.
-        static readonly Encoding Bytes = Encoding.GetEncoding(28591);
+        static readonly Encoding Latin1 = Encoding.GetEncoding(28591);
         readonly List<string> lines;
         readonly string newLine;
 
@@ -186,7 +186,7 @@ namespace Comet.Patcher.Core
         public static IniFile Read(string path)
         {
             // A missing file, or one of 1 MiB or more, is read as empty.
-            string text = File.Exists(path) && new FileInfo(path).Length < 1048576 ? File.ReadAllText(path, Bytes) : "";
+            string text = File.Exists(path) && new FileInfo(path).Length < 1048576 ? File.ReadAllText(path, Latin1) : "";
             // CRLF is kept if the file has any, otherwise LF. A new or empty file gets CRLF.
             string newLine = text.Contains("\r\n") || text.Length == 0 ? "\r\n" : "\n";
             List<string> lines = new List<string>(text.Replace("\r\n", "\n").Split('\n'));
@@ -197,7 +197,7 @@ namespace Comet.Patcher.Core
 
         public void Write(string path)
         {
-            File.WriteAllText(path, string.Join(newLine, lines) + newLine, Bytes);
+            File.WriteAllText(path, string.Join(newLine, lines) + newLine, Latin1);
         }
 
         public string Get(string section, string key)
